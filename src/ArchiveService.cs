@@ -92,7 +92,9 @@ public static class ArchiveService
             // password throws, while an entry SharpCompress can't decode at all is
             // skipped so we move on to the next rather than wrongly blaming the password.
             var candidates = archive.Entries.Where(e => !e.IsDirectory && e.IsEncrypted)
-                .OrderBy(e => e.CompressionType == CompressionType.LZMA ? 1 : 0) // LZMA entries last
+                // LZMA entries last; an AES-encrypted 7z entry can't name its compression and
+                // throws, so it ranks as LZMA, what 7z uses.
+                .OrderBy(e => { try { return e.CompressionType == CompressionType.LZMA ? 1 : 0; } catch (InvalidFormatException) { return 1; } })
                 .ThenBy(e => Math.Max(0L, e.Size)) // smallest first
                 .ToList();
             // Unencrypted entries are tried only when nothing is flagged encrypted. The first

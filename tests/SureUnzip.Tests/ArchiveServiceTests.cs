@@ -96,6 +96,15 @@ public sealed class ArchiveServiceTests : IDisposable
     }
 
     [Fact]
+    public void Encrypted_7z_verifies_the_right_password_and_refuses_a_wrong_one()
+    {
+        var sevenZip = Data("enc.7z");
+        ArchiveService.VerifyPassword(sevenZip, "secret");
+        var ex = Assert.ThrowsAny<Exception>(() => ArchiveService.VerifyPassword(sevenZip, "wrong"));
+        Assert.True(ArchiveService.IsPasswordError(ex, true));
+    }
+
+    [Fact]
     public void Seven_zip_with_encrypted_headers_lists_only_with_the_password()
     {
         var ex = Assert.ThrowsAny<Exception>(() => ArchiveService.List(Data("hdr.7z")));
