@@ -71,11 +71,11 @@ public partial class MainWindow : Window
         foreach (var row in _rows) row.IsSelected = selected;
     }
 
-    /// <summary>Shows the checked count and size, and allows Extract only when a row is checked.</summary>
+    /// <summary>Shows the checked count and size, and updates the buttons.</summary>
     private void UpdateSelection()
     {
         var chosen = _rows.Where(r => r.IsSelected).ToList();
-        ExtractButton.IsEnabled = _cts is null && chosen.Count > 0;
+        UpdateButtons();
         var size = ArchiveService.FormatSize(chosen.Where(r => r.Size >= 0).Sum(r => r.Size));
         StatusText.Text = $"{chosen.Count} of {_rows.Count} files selected ({size})"
             + (_encrypted ? ". This archive is password protected." : ".");
@@ -99,7 +99,7 @@ public partial class MainWindow : Window
         _cts = new CancellationTokenSource();
         var token = _cts.Token;
         ExtractProgress.Value = 0;
-        SetBusy(true);
+        UpdateButtons();
         try
         {
             var failed = await Task.Run(() =>
@@ -128,16 +128,17 @@ public partial class MainWindow : Window
         {
             _cts.Dispose();
             _cts = null;
-            SetBusy(false);
+            UpdateButtons();
         }
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e) => _cts?.Cancel();
 
-    private void SetBusy(bool busy)
+    /// <summary>While an extraction runs only Cancel is on; otherwise Extract needs a checked row.</summary>
+    private void UpdateButtons()
     {
-        OpenButton.IsEnabled = !busy;
-        CancelButton.IsEnabled = busy;
-        ExtractButton.IsEnabled = !busy && _rows.Any(r => r.IsSelected);
+        OpenButton.IsEnabled = _cts is null;
+        CancelButton.IsEnabled = _cts is not null;
+        ExtractButton.IsEnabled = _cts is null && _rows.Any(r => r.IsSelected);
     }
 }

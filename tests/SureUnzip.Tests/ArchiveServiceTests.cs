@@ -20,8 +20,8 @@ public sealed class ArchiveServiceTests : IDisposable
         public void Report((int done, int total, string name) value) => Reports.Add(value);
     }
 
-    private IReadOnlyList<string> Extract(string path, string[] keys, string? password = null)
-        => ArchiveService.Extract(path, keys.ToHashSet(), Path.Combine(_dir, "out"), new Recorder(), CancellationToken.None, password);
+    private IReadOnlyList<string> Extract(string path, string[] keys, string? password = null, Recorder? progress = null)
+        => ArchiveService.Extract(path, keys.ToHashSet(), Path.Combine(_dir, "out"), progress ?? new Recorder(), CancellationToken.None, password);
 
     private string Out(string key) => File.ReadAllText(Path.Combine(_dir, "out", key));
 
@@ -42,8 +42,7 @@ public sealed class ArchiveServiceTests : IDisposable
         Assert.Equal([2L, 3L, 1L], list.Items.Select(i => i.Size));
 
         var progress = new Recorder();
-        var failed = ArchiveService.Extract(zip, new HashSet<string> { "docs/b.txt", "Z.txt" }, Path.Combine(_dir, "out"), progress, CancellationToken.None);
-        Assert.Empty(failed);
+        Assert.Empty(Extract(zip, ["docs/b.txt", "Z.txt"], progress: progress));
         Assert.Equal("bbb", Out("docs/b.txt"));
         Assert.Equal("z", Out("Z.txt"));
         Assert.False(File.Exists(Path.Combine(_dir, "out", "docs", "a", "c.txt")));
