@@ -41,7 +41,7 @@ public static class ArchiveService
             // Matching by type name avoids depending on where those exception types are declared.
             var name = e.GetType().Name;
             // Only these exception types genuinely imply a failed key once encryption is known.
-            if (encryptedContext && (name == "DataErrorException" || name == "IncompleteEntryException"))
+            if (encryptedContext && (name == "DataErrorException" || name == "IncompleteArchiveException"))
                 return true;
 
             var msg = e.Message ?? "";

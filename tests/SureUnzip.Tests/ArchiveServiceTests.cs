@@ -141,6 +141,8 @@ public sealed class ArchiveServiceTests : IDisposable
         Assert.True(ArchiveService.IsPasswordError(new Exception("Wrong password")));
         Assert.True(ArchiveService.IsPasswordError(new IOException("CRC mismatch"), encryptedContext: true));
         Assert.False(ArchiveService.IsPasswordError(new IOException("CRC mismatch")));
+        Assert.True(ArchiveService.IsPasswordError(new IncompleteArchiveException("cut short"), encryptedContext: true));
+        Assert.False(ArchiveService.IsPasswordError(new IncompleteArchiveException("cut short")));
 
         Assert.True(ArchiveService.IsUnsupportedEntry(new IOException("read", new NotSupportedException("PPMd"))));
         Assert.True(ArchiveService.IsUnsupportedEntry(new Exception("Method not supported")));
