@@ -106,7 +106,6 @@ public static class ArchiveService
                 candidates.Add(fallbackEntry);
             }
 
-            Exception? unsupported = null;
             foreach (var entry in candidates)
             {
                 try
@@ -119,7 +118,7 @@ public static class ArchiveService
                 }
                 catch (Exception ex) when (IsUnsupportedEntry(ex))
                 {
-                    unsupported = ex; // try the next entry rather than blaming the password
+                    // try the next entry rather than blaming the password
                 }
             }
             // Every decodable candidate was unsupported. Don't claim a wrong password here:
@@ -131,7 +130,6 @@ public static class ArchiveService
         {
             using var input = File.OpenRead(path);
             using var reader = ReaderFactory.OpenReader(input, opts);
-            Exception? unsupported = null;
             while (reader.MoveToNextEntry())
             {
                 if (reader.Entry.IsDirectory) continue;
@@ -142,7 +140,7 @@ public static class ArchiveService
                 }
                 catch (Exception ex) when (IsUnsupportedEntry(ex))
                 {
-                    unsupported = ex; // try the next header rather than blaming the password
+                    // try the next header rather than blaming the password
                 }
             }
             // No header decoded successfully. As above, don't claim a wrong password: the
