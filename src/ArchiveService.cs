@@ -170,9 +170,8 @@ public static class ArchiveService
     {
         var lower = Path.GetFileName(path).ToLowerInvariant();
         if (lower.EndsWith(".xz")) return new XZStream(input);
-        // The flags passed here come from this call's own arguments; the output is one
-        // decompressed stream.
-        if (lower.EndsWith(".bz2")) return BZip2Stream.Create(input, SharpCompress.Compressors.CompressionMode.Decompress, true, true, false);
+        // Concatenated bzip2 streams decompress into one file; the caller disposes input.
+        if (lower.EndsWith(".bz2")) return BZip2Stream.Create(input, SharpCompress.Compressors.CompressionMode.Decompress, decompressConcatenated: true, leaveOpen: true, tolerateTruncatedStream: false);
 
         throw new NotSupportedException($"No single-file decompressor for {Path.GetFileName(path)}");
     }
