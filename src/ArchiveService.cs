@@ -236,8 +236,8 @@ public static class ArchiveService
             {
                 if (e.IsDirectory) continue;
                 encrypted |= e.IsEncrypted;
-                string eName = EntryKey(e.Key, path);
-                items.Add(new ArchiveItem(eName, eName, e.Size, false));
+                string key = EntryKey(e.Key, path);
+                items.Add(new ArchiveItem(key, key, e.Size, false));
             }
         }
         else
@@ -248,8 +248,8 @@ public static class ArchiveService
             {
                 if (reader.Entry.IsDirectory) continue;
                 encrypted |= reader.Entry.IsEncrypted;
-                string eName = EntryKey(reader.Entry.Key, path);
-                items.Add(new ArchiveItem(eName, eName, reader.Entry.Size, false));
+                string key = EntryKey(reader.Entry.Key, path);
+                items.Add(new ArchiveItem(key, key, reader.Entry.Size, false));
             }
         }
         // Sorting by key without regard to case only affects display order; extraction follows
