@@ -387,7 +387,6 @@ public static class ArchiveService
         ".zip" or ".rar" or ".7z" or ".tar" or ".gz" => "📦",
         ".js" or ".ts" or ".cs" or ".py" or ".html" or ".css" or ".json" or ".xml" or ".xaml" => "💻",
         ".ttf" or ".otf" or ".woff" or ".woff2" => "🔤",
-        "" => "📃",
         _ => "📃"
     };
 }
