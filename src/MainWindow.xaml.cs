@@ -14,6 +14,7 @@ public partial class MainWindow : Window
     private string? _archivePath;
     private bool _encrypted;
     private CancellationTokenSource? _cts; // set while an extraction runs
+    private bool _selectingAll; // rows' change events wait for SelectAll's one update
 
     public MainWindow()
     {
@@ -47,7 +48,7 @@ public partial class MainWindow : Window
                     Key = item.Key, Name = item.Name, Size = item.Size,
                     SizeText = ArchiveService.FormatSize(item.Size), Icon = ArchiveService.IconFor(item.Name)
                 };
-                row.PropertyChanged += (_, _) => UpdateSelection();
+                row.PropertyChanged += (_, _) => { if (!_selectingAll) UpdateSelection(); };
                 _rows.Add(row);
             }
             UpdateSelection();
@@ -68,7 +69,10 @@ public partial class MainWindow : Window
 
     private void SelectAll(bool selected)
     {
+        _selectingAll = true;
         foreach (var row in _rows) row.IsSelected = selected;
+        _selectingAll = false;
+        UpdateSelection();
     }
 
     /// <summary>Shows the checked count and size, and updates the buttons.</summary>
